@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Windows;
-using System.Windows.Controls;
 
 namespace DalvoZa.Tools.Licensing.LicenseManager
 {
