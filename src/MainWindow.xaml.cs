@@ -343,14 +343,14 @@ namespace DalvoZa.Tools.Licensing.LicenseManager
 
 					try
 					{
-						var applicationProjectsPath = Path.Combine(folderPath, "..", "packages");
-						var applicationProjects = Directory.GetDirectories(applicationProjectsPath, "DalvoZa.*");
-						var projectsLibraryDirectories = applicationProjects.Select(p => Path.Combine(p, "lib")).ToArray();
-						foreach (var projectLibraryDirectory in projectsLibraryDirectories)
+						var packagesPath = Path.Combine(folderPath, "..", "packages");
+						var packages = Directory.GetDirectories(packagesPath, "DalvoZa.*");
+						var packagesLibraryDirectories = packages.Select(p => Path.Combine(p, "lib")).ToArray();
+						foreach (var packageLibraryDirectory in packagesLibraryDirectories)
 						{
 							try
 							{
-								var directories = Directory.GetDirectories(projectLibraryDirectory);
+								var directories = Directory.GetDirectories(packageLibraryDirectory);
 								foreach (var directory in directories)
 								{
 									foreach (var typeNameAssembly in matchingLicenses.Where(tna => !tna.Value.Key.Contains("HTML")))
