@@ -94,8 +94,8 @@ namespace DalvoZa.Tools.Licensing.LicenseManager
 			{
 				foreach (var validTypeNameAssembly in availableAssemblyAttributes)
 				{
-					var validAssembly = validTypeNameAssembly.Key;
-					using (var writer = new StreamWriter(string.Format("..\\{0}.lic", validAssembly)))
+					var validTypeName = validTypeNameAssembly.Key;
+					using (var writer = new StreamWriter(string.Format("..\\{0}.lic", validTypeName)))
 						writer.Write(licenseContent);
 				}
 				var tag = Tag as XmlAttribute;
@@ -139,10 +139,10 @@ namespace DalvoZa.Tools.Licensing.LicenseManager
 			var invalidTypeNamesAssemblyAttributes = new List<KeyValuePair<string, KeyValuePair<string, string>>>();
 			foreach (var typeNameAssemblyAttribute in typeNameAssemblyAttributes)
 			{
-				var assemblyName = typeNameAssemblyAttribute.Key;
+				var typeName = typeNameAssemblyAttribute.Key;
 				try
 				{
-					using (var reader = new StreamReader(string.Format("..\\{0}.lic", assemblyName)))
+					using (var reader = new StreamReader(string.Format("..\\{0}.lic", typeName)))
 						licenses.Add(typeNameAssemblyAttribute, reader.ReadToEnd());
 				}
 				catch
